@@ -1,0 +1,4 @@
+namespace Posse.App.Services
+{
+    public enum GamePlatform { Unknown, Steam, Epic, Rockstar }
+}
