@@ -46,7 +46,7 @@ namespace Posse.Setup {
             string t = Path.Combine(dir, "write-test.txt");
             try { File.WriteAllText(t, "ok"); sb.AppendLine("  写文件: 成功"); }
             catch (Exception e) { sb.AppendLine("  写文件: 失败 " + e.GetType().Name + " win32=" + (e.HResult & 0xFFFF)); }
-            finally { try { File.Delete(t); Directory.Delete(dir, true); } catch { } }
+            finally { try { File.Delete(t); Directory.Delete(dir); } catch { } }
             sb.AppendLine();
         }
     }
