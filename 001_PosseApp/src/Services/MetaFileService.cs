@@ -42,9 +42,9 @@ namespace Posse.App.Services
             if (!File.Exists(s.Path)) return s;
             s.Exists = true;
             var text = File.ReadAllText(s.Path);
-            int end = text.LastIndexOf(CloseTag, StringComparison.Ordinal);
-            if (end < 0) return s;
-            s.TailRaw = text.Substring(end + CloseTag.Length);
+            var head = Head(text);
+            if (head == null) return s;
+            s.TailRaw = text.Substring(head.Length);
             var token = s.TailRaw.Trim();
             s.Token = token.Length == 0 ? null : token;
             // After the tag: line breaks, at most one token without white space, line breaks.
@@ -104,7 +104,6 @@ namespace Posse.App.Services
             return new Dictionary<string, object>
             {
                 { "exists", s.Exists },
-                { "path", s.Path },
                 { "token", s.Token },
                 { "clean", s.Clean },
                 { "hash", s.Exists ? UpdateService.Sha256Of(s.Path) : null },
