@@ -17,8 +17,8 @@ namespace Posse.App.Services
 
             var detected = PlatformDetector.Detect(root);
             GamePlatform platform;
-            if (!Enum.TryParse(platformKey, true, out platform) && !Enum.TryParse(detected.Key, out platform))
-                platform = GamePlatform.Unknown;
+            if (!Enum.TryParse(platformKey, true, out platform))
+                platform = (GamePlatform)Enum.Parse(typeof(GamePlatform), detected.Key);
 
             ProcessStartInfo start;
             switch (platform)
