@@ -208,9 +208,12 @@ namespace Posse.Setup {
                 else {
                     int i = json.LastIndexOf('}');
                     // The new key goes before the last '}', after trimming a trailing comma. For
-                    // example, {"Theme":"dark"} becomes {"Theme":"dark","Lang":"en" }. If the only
-                    // '}' is the first character, the file is left as it was.
-                    if (i > 0) json = json.Substring(0, i).TrimEnd().TrimEnd(',') + ",\"Lang\":\"" + lang + "\" }";
+                    // example, {"Theme":"dark"} becomes {"Theme":"dark","Lang":"en" } and {} becomes
+                    // {"Lang":"en" }. If the only '}' is the first character, the file is left as it was.
+                    if (i > 0) {
+                        var head = json.Substring(0, i).TrimEnd().TrimEnd(',');
+                        json = head + (head.EndsWith("{") ? "" : ",") + "\"Lang\":\"" + lang + "\" }";
+                    }
                 }
                 File.WriteAllText(path, json);
             } catch { }

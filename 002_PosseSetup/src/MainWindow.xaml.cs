@@ -54,7 +54,7 @@ namespace Posse.Setup
             { "检测到 Posse 正在运行，继续安装会先关闭它。是否继续？", "Posse is running. It will be closed before installing. Continue?" },
             { "无法以管理员身份启动：", "Could not start as administrator: " },
             { "Posse 安装程序", "Posse Setup" }, { "正在安装…", "Installing…" },
-            { "安装完成", "Installation complete" }, { "安装失败：", "Install failed: " }
+            { "安装完成", "Installation complete" }, { "安装失败：", "Install failed: " }, { "安装失败", "Install failed" }
         };
 
         private void ApplyLang(DependencyObject root)
@@ -149,13 +149,14 @@ namespace Posse.Setup
                         T("检测到 Posse 正在运行，继续安装会先关闭它。是否继续？"),
                         T("Posse 安装程序"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                     return;
+                InstallButton.IsEnabled = false;
                 Installer.TryKillApp();
                 // A short pause gives the killed process time to exit before its files are
                 // overwritten.
                 await System.Threading.Tasks.Task.Delay(600);
             }
-            // Disabled while installing so a second click cannot start a parallel install. It is
-            // re-enabled on both success and failure.
+            // Disabled while installing (and above, before the pause for the closing app) so a second
+            // click cannot start a parallel install. It is re-enabled on both success and failure.
             InstallButton.IsEnabled = false;
             MsgBox.Visibility = Visibility.Collapsed;
             Bar.Visibility = Visibility.Visible;
@@ -190,7 +191,7 @@ namespace Posse.Setup
             InstallButton.IsEnabled = true;
             if (error != null)
             {
-                Status.Text = "安装失败";
+                Status.Text = T("安装失败");
                 ShowError(error, permissionDenied);
                 return;
             }
