@@ -425,7 +425,8 @@ namespace Posse.App
                     Text = title,
                     FontSize = 19,
                     FontWeight = System.Windows.FontWeights.SemiBold,
-                    Foreground = System.Windows.Media.Brushes.White
+                    Foreground = _settings.Current.Theme == "light"
+                        ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White
                 });
                 panel.Children.Add(new System.Windows.Controls.TextBlock
                 {

@@ -312,7 +312,7 @@ namespace Posse.App.Bridge
                 { "installs", list },
                 { "selected", _settings.Current.Selected },
                 { "running", ProcessWatcher.IsGameRunning() },
-                { "writable", installs.Count > 0 && GameLocator.IsWritable(installs[0].Root) },
+                { "writable", installs.Count > 0 && GameLocator.IsWritable(_settings.Current.Selected) },
             };
         }
 
