@@ -146,12 +146,12 @@ namespace Posse.App
 
                 // Checked after the handlers are attached but before navigation. Returning here
                 // leaves the window blank apart from the message box.
-                if (!System.IO.File.Exists(System.IO.Path.Combine(_webRoot, "index.html")))
+                if (!File.Exists(Path.Combine(_webRoot, "index.html")))
                 {
                     App.Log("web assets missing: " + _webRoot);
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         "缺少前端资源，请先运行 scripts\\build.ps1 重新构建。\n\n期望目录：" + _webRoot,
-                        "Posse", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                        "Posse", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -160,20 +160,20 @@ namespace Posse.App
                 try
                 {
                     string ver = typeof(MainWindow).Assembly.GetName().Version.ToString(3);
-                    string stampDir = System.IO.Path.Combine(
+                    string stampDir = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Posse");
-                    string stampPath = System.IO.Path.Combine(stampDir, "web-cache-version.txt");
+                    string stampPath = Path.Combine(stampDir, "web-cache-version.txt");
                     // A missing stamp reads as empty and differs from every version, so the first
                     // run always clears the cache.
-                    string prev = System.IO.File.Exists(stampPath) ? System.IO.File.ReadAllText(stampPath).Trim() : "";
+                    string prev = File.Exists(stampPath) ? File.ReadAllText(stampPath).Trim() : "";
                     // The stamp is written only after clearing succeeds. On failure it stays
                     // unchanged, so the next start tries again.
                     if (prev != ver)
                     {
                         await cwv.Profile.ClearBrowsingDataAsync(
-                            Microsoft.Web.WebView2.Core.CoreWebView2BrowsingDataKinds.DiskCache);
-                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(stampPath));
-                        System.IO.File.WriteAllText(stampPath, ver);
+                            CoreWebView2BrowsingDataKinds.DiskCache);
+                        Directory.CreateDirectory(Path.GetDirectoryName(stampPath));
+                        File.WriteAllText(stampPath, ver);
                         Boot.Log("[webview] cache cleared for version " + ver);
                     }
                 }
@@ -374,10 +374,9 @@ namespace Posse.App
         {
             try
             {
-                const string defaultUrl = "https://updates.example";
                 // The check runs on the UI thread, so the window stays unresponsive until it
                 // returns. A null result means no newer release.
-                var release = Posse.App.Services.UpdateService.Check(defaultUrl, Posse.App.Services.UpdateService.CurrentVersion);
+                var release = UpdateService.Check(UpdateService.DefaultServer, UpdateService.CurrentVersion);
                 if (release == null)
                 {
                     MessageBox.Show("已经是最新版本。", "Posse", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -387,7 +386,7 @@ namespace Posse.App
                     "发现新版本 " + release.Version + "，现在更新？\n\n更新时程序会退出并自动重启。",
                     "Posse", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
-                    Posse.App.Services.UpdateService.DownloadAndRestart(release);
+                    UpdateService.DownloadAndRestart(release);
             }
             catch (Exception ex)
             {
@@ -424,7 +423,7 @@ namespace Posse.App
                 {
                     Text = title,
                     FontSize = 19,
-                    FontWeight = System.Windows.FontWeights.SemiBold,
+                    FontWeight = FontWeights.SemiBold,
                     Foreground = _settings.Current.Theme == "light"
                         ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White
                 });
@@ -442,7 +441,7 @@ namespace Posse.App
                     Content = "打开日志目录",
                     Margin = new Thickness(0, 20, 0, 0),
                     Padding = new Thickness(16, 7, 16, 7),
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Left
+                    HorizontalAlignment = HorizontalAlignment.Left
                 };
                 button.Click += (s, e) =>
                 {

@@ -30,8 +30,8 @@ namespace Posse.App
 
             // Scratch folders go under the data root, or under the working directory when nothing
             // is writable. A six-hex-character random suffix keeps separate runs apart.
-            string basectx = AppPaths.Root ?? Directory.GetCurrentDirectory();
-            string scratch = Path.Combine(basectx, "metatest-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            string baseDir = AppPaths.Root ?? Directory.GetCurrentDirectory();
+            string scratch = Path.Combine(baseDir, "metatest-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             // The service calls take the scratch folder as the base and look inside x64\data, so
             // the sample file is placed there.
             string metaDir = Path.Combine(scratch, "x64", "data");

@@ -251,7 +251,7 @@ namespace Posse.App.Bridge
         /// protected game directory succeed.
         private void RestartElevated()
         {
-            var exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            var exe = Assembly.GetExecutingAssembly().Location;
             try
             {
                 Process.Start(new ProcessStartInfo(exe)
