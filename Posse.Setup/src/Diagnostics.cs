@@ -18,7 +18,7 @@ namespace Posse.Setup {
                 // folder probes.
                 using (var id = WindowsIdentity.GetCurrent()) {
                     sb.AppendLine("身份: " + id.Name);
-                    sb.AppendLine("类型: " + id.Token.ToString());
+                    sb.AppendLine("类型: " + id.Token);
                     var pr = new WindowsPrincipal(id);
                     sb.AppendLine("管理员: " + pr.IsInRole(WindowsBuiltInRole.Administrator));
                 }

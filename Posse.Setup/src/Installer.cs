@@ -21,19 +21,19 @@ namespace Posse.Setup {
         }
 
         /// 安装日志的路径。安装不应依赖桌面可写——写诊断日志绝不能让安装失败。
-        public static string Log() {
+        public static string LogPath() {
             // This is the path the last successful WriteLog used. Before any success, it falls
             // back to the temp path.
-            return SafeWriteLog.Target ?? Path.Combine(Path.GetTempPath(), "posse-setup.log");
+            return _logTarget ?? Path.Combine(Path.GetTempPath(), "posse-setup.log");
         }
 
         /// 把日志随安装结果一起写入。所有候选路径都可能不可写，逐个尝试直到成功。
         public static void WriteLog(string text) {
             // Candidates are tried in order: temp, LocalApplicationData, then the setup's own
             // folder. The first write that succeeds wins. If every write fails, nothing is logged
-            // and Target is unchanged.
+            // and _logTarget is unchanged.
             foreach (var path in LogCandidates()) {
-                try { File.WriteAllText(path, text ?? ""); SafeWriteLog.Target = path; return; }
+                try { File.WriteAllText(path, text ?? ""); _logTarget = path; return; }
                 catch { }
             }
         }
@@ -63,11 +63,11 @@ namespace Posse.Setup {
         }
 
         public static bool TryKillApp() {
-            bool any = true;
+            bool allKilled = true;
             foreach (var p in Process.GetProcessesByName(AppName)) {
-                try { p.Kill(); p.WaitForExit(3000); } catch { any = false; }
+                try { p.Kill(); p.WaitForExit(3000); } catch { allKilled = false; }
             }
-            return any;
+            return allKilled;
         }
 
         public static bool IsElevated() {
@@ -262,13 +262,6 @@ namespace Posse.Setup {
                 // A DWORD value of 1 hides the Modify and Repair options.
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-            }
-        }
-
-        static class SafeWriteLog {
-            public static string Target {
-                get { return _logTarget; }
-                set { _logTarget = value; }
             }
         }
     }

@@ -78,7 +78,7 @@ namespace Posse.Setup
                     cc.Tag = src;
                     cc.Content = (_lang == "en" && EN.TryGetValue(src ?? "", out string enV)) ? enV : src;
                 }
-                if (child is System.Windows.DependencyObject dep) ApplyLang(dep);
+                if (child is DependencyObject dep) ApplyLang(dep);
             }
         }
 
@@ -94,7 +94,7 @@ namespace Posse.Setup
         private void OnDefaultPath(object sender, RoutedEventArgs e) { PathBox.Text = Installer.DefaultDir(); }
         private void OnOpenLog(object sender, RoutedEventArgs e)
         {
-            try { Process.Start("notepad.exe", Installer.Log()); } catch { }
+            try { Process.Start("notepad.exe", Installer.LogPath()); } catch { }
         }
         private void ShowError(string text, bool canElevate = false)
         {
@@ -179,8 +179,8 @@ namespace Posse.Setup
                 error = ex.Message;
                 // Permission failures also offer the elevate and default-folder buttons.
                 permissionDenied = ex is PermissionException
-                    || ex is System.UnauthorizedAccessException
-                    || ex.InnerException is System.UnauthorizedAccessException;
+                    || ex is UnauthorizedAccessException
+                    || ex.InnerException is UnauthorizedAccessException;
             }
             finally
             {
